@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Compression;
 
 namespace import {
-  class NBTreader {
+  public class NBTreader {
     const byte TAG_End = 0;
     const byte TAG_Byte = 1;
     const byte TAG_Short = 2;
