@@ -103,7 +103,7 @@ namespace import {
     }
 
     byte[] ZLIBDecompress(byte[] bytes) {
-      using (DeflateStream zip = new DeflateStream(new MemoryStream(bytes), CompressionMode.Decompress)) {
+      using (DeflateStream zip = new DeflateStream(new MemoryStream(bytes, 2, bytes.Length - 2), CompressionMode.Decompress)) {
         using (MemoryStream output = new MemoryStream()) {
           zip.CopyTo(output);
           return output.ToArray();
