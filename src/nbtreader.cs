@@ -133,8 +133,7 @@ namespace import {
       for (int i = 0; i < 2; i++) {
         bytes[1 - i] = this.ReadTAG_Byte();
       }
-      short ret = BitConverter.ToInt16(bytes, 0);
-      return ret;
+      return BitConverter.ToInt16(bytes, 0);
     }
 
     public int ReadTAG_Int() {
@@ -142,8 +141,7 @@ namespace import {
       for (int i = 0; i < 4; i++) {
         bytes[3 - i] = this.ReadTAG_Byte();
       }
-      int ret = BitConverter.ToInt32(bytes, 0);
-      return ret;
+      return BitConverter.ToInt32(bytes, 0);
     }
 
     public long ReadTAG_Long() {
@@ -151,8 +149,7 @@ namespace import {
       for (int i = 0; i < 8; i++) {
         bytes[7 - i] = this.ReadTAG_Byte();
       }
-      long ret = BitConverter.ToInt64(bytes, 0);
-      return ret;
+      return BitConverter.ToInt64(bytes, 0);
     }
 
     public float ReadTAG_Float() {
@@ -160,8 +157,7 @@ namespace import {
       for (int i = 0; i < 4; i++) {
         bytes[3 - i] = this.ReadTAG_Byte();
       }
-      float ret = BitConverter.ToSingle(bytes, 0);
-      return ret;
+      return BitConverter.ToSingle(bytes, 0);
     }
 
     public double ReadTAG_Double() {
@@ -169,8 +165,7 @@ namespace import {
       for (int i = 0; i < 8; i++) {
         bytes[7 - i] = this.ReadTAG_Byte();
       }
-      double ret = BitConverter.ToDouble(bytes, 0);
-      return ret;
+      return BitConverter.ToDouble(bytes, 0);
     }
 
     public String ReadTAG_String() {
