@@ -92,7 +92,7 @@ namespace import {
         using (MemoryStream output = new MemoryStream()) {
           int iRead = 0;
           do {
-            iRead = zip.Read(buffer, 0, 4096);
+            iRead = zip.Read(buffer, 0, buffer.Length);
             if (iRead > 0) {
               output.Write(buffer, 0, iRead);
             }
